@@ -75,6 +75,7 @@ namespace NationalInstruments.TDM.Processing.NodeWorkerAdaptorDIAdem.EventObject
         internal VbsContextInternal(BatchRef batch, JobRef job, string tempPath, Action<string> logResult)
         {
             DataLinks = job.DataLinks;
+            DataPluginName = job.CurrDataProviderPluginName;
             Procedure = new VbsProcedure(new VbsArgumentCollection(job.Arguments));
             DynamicArguments = new VbsArgumentCollection(batch.Arguments);
             TempPath = tempPath;
@@ -82,6 +83,8 @@ namespace NationalInstruments.TDM.Processing.NodeWorkerAdaptorDIAdem.EventObject
         }
 
         public List<string> DataLinks { get; }
+
+        public string DataPluginName { get; }
 
         public VbsProcedure Procedure { get; }
 
