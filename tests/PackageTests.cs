@@ -46,8 +46,11 @@ public class PackageTests
             {
                 Name = "N", Description = "D", Author = "A", AnalysisMode = ExecutionMode.All, TimeOut = 42, QueryEnable = true
             };
-            config.AnalysisProcedure.Parameters.Add("p", "1");
-            config.AnalysisProcedure.Tags.Add("t", "2");
+            var parameters = new ArgumentCollection();
+            parameters.Add("p", "1");
+            config.Arguments = new VbsArgumentCollection(parameters);
+            config.Tags = new VbsArgumentCollection(new ArgumentCollection());
+            config.Tags._arguments.Add("t", "2");
             config.SaveAnalysisProcedure(temp.Path);
 
             var loaded = new AnalysisPackageConfig();
@@ -119,12 +122,16 @@ public class PackageTests
             package.TimeOut = 7;
             package.QueryEnable = true;
             ((VbsArgumentCollection)package.Tags)._arguments.Add("t", "v");
+            var arguments = new ArgumentCollection();
+            arguments.Add("p", "1");
+            package.Arguments = new VbsArgumentCollectionFullFeatured(arguments);
             package.Save();
 
             var opened = new AnalysisServerProcedurePackage(folder);
-            Assert.Equal(new object[] { package.ID, "Demo", "A", "D", ExecutionMode.All, 7, true, "t", "v" },
+            Assert.Equal(new object[] { package.ID, "Demo", "A", "D", ExecutionMode.All, 7, true, "t", "v", "p", "1" },
                 new object[] { opened.ID, opened.Name, opened.Author, opened.Description, opened.ExecutionMode, opened.TimeOut,
-                    opened.QueryEnable, ((VbsArgumentCollection)opened.Tags)[0].Name, ((VbsArgumentCollection)opened.Tags)[0].Value });
+                    opened.QueryEnable, ((VbsArgumentCollection)opened.Tags)[0].Name, ((VbsArgumentCollection)opened.Tags)[0].Value,
+                    ((VbsArgumentCollection)opened.Arguments)[0].Name, ((VbsArgumentCollection)opened.Arguments)[0].Value });
         }
     }
 }

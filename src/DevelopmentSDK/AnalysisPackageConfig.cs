@@ -191,11 +191,13 @@ namespace NationalInstruments.TDM.AnalysisServer.DevelopmentSDK
 
         public VbsArgumentCollection Arguments
         {
-            get; set;
+            get { return new VbsArgumentCollection(AnalysisProcedure.Parameters); }
+            set { AnalysisProcedure.Parameters = value._arguments; }
         }
         public VbsArgumentCollection Tags
         {
-            get; set;
+            get { return new VbsArgumentCollection(AnalysisProcedure.Tags); }
+            set { AnalysisProcedure.Tags = value._arguments; }
         }
 
         public AnalysisProcedureConfig AnalysisProcedure { get; set; }

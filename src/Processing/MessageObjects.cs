@@ -80,9 +80,9 @@ namespace NationalInstruments.TDM.Processing.MessageLibrary.MessageObjects
 
         public RuntimeEnvironment RuntimeEnvironment { get; set; }
 
-        public ArgumentCollection Parameters { get; } = new ArgumentCollection();
+        public ArgumentCollection Parameters { get; set; } = new ArgumentCollection();
 
-        public ArgumentCollection Tags { get; } = new ArgumentCollection();
+        public ArgumentCollection Tags { get; set; } = new ArgumentCollection();
 
         public void SetName(string name)
         {

@@ -93,7 +93,17 @@ namespace NationalInstruments.TDM.AnalysisServer.SharedObjects
         }
 
         #region ComVisible Properties
-        public IVbsArgumentCollectionFullFeatured Arguments { get; set; }
+        public IVbsArgumentCollectionFullFeatured Arguments
+        {
+            get
+            {
+                return new VbsArgumentCollectionFullFeatured(AnalysisProcedure.Parameters);
+            }
+            set
+            {
+                AnalysisProcedure.Parameters = ((VbsArgumentCollection)value)._arguments;
+            }
+        }
         public string PackagePath => _packagePath;
 
         public string ID
