@@ -269,7 +269,7 @@ namespace NationalInstruments.TDM.AnalysisServer.DevelopmentSDK
 		    }
 		    catch (Exception )
 		    {
-			    return;
+			    throw;
 		    }
         }
         #endregion

@@ -302,6 +302,7 @@ namespace NationalInstruments.TDM.AnalysisServer.SharedObjects
 
             catch (Exception)
             {
+                throw;
             }
         }
         #endregion
