@@ -397,8 +397,7 @@ namespace NationalInstruments.TDM.AnalysisServer.DevelopmentSDK
 
         public VbsContextInternal GetEventContextASInit(string tempPath)
         {
-            int i0 = 0;
-            return GetEventContextObj(ProcessingStepType.Init, tempPath, i0);
+            return GetEventContextObj(ProcessingStepType.Init, tempPath, 0);
         }
 
         public VbsContextInternal GetEventContextAS(string tempPath, int DataIndex)
@@ -408,8 +407,7 @@ namespace NationalInstruments.TDM.AnalysisServer.DevelopmentSDK
 
         public VbsContextInternal GetEventContextASDeinit(string tempPath)
         {
-            int i0 = 0;
-            return GetEventContextObj(ProcessingStepType.Deinit, tempPath, i0);
+            return GetEventContextObj(ProcessingStepType.Deinit, tempPath, 0);
         }
 
         private static JobType PreProcessingStepType2JobType(ProcessingStepType stage)
