@@ -338,7 +338,7 @@ namespace NationalInstruments.TDM.AnalysisServer.DevelopmentSDK
             {
                 try
                 {
-                    jobSimulator.Job.Type = PreProcessingStepType2JobType(processingStep);
+                    jobSimulator.Job.Type = ProcessingStepType2JobType(processingStep);
 
                     jobSimulator.RunASProcessingEvent(TempPath.Path, null, _arguments, DataPluginName, DataParameters, GetDataLinks());
 
@@ -358,14 +358,14 @@ namespace NationalInstruments.TDM.AnalysisServer.DevelopmentSDK
 
         public string GetEventName(ProcessingStepType processingStep)
         {
-            jobSimulator.Job.Type = PreProcessingStepType2JobType(processingStep);
+            jobSimulator.Job.Type = ProcessingStepType2JobType(processingStep);
             return jobSimulator.GetEventName();
         }
 
         public VbsContextInternal GetEventContextObj(ProcessingStepType processingStep, string tempPath, int DataIndex)
         {
             // set parameter according to processing step
-            jobSimulator.Job.Type = PreProcessingStepType2JobType(processingStep);
+            jobSimulator.Job.Type = ProcessingStepType2JobType(processingStep);
 
             NodeWorkerAdaptor NWA = new NodeWorkerAdaptor();
             NWA.RegisterHost(jobSimulator.Host);
@@ -410,7 +410,7 @@ namespace NationalInstruments.TDM.AnalysisServer.DevelopmentSDK
             return GetEventContextObj(ProcessingStepType.Deinit, tempPath, 0);
         }
 
-        private static JobType PreProcessingStepType2JobType(ProcessingStepType stage)
+        private static JobType ProcessingStepType2JobType(ProcessingStepType stage)
         {
           switch (stage)
           {
